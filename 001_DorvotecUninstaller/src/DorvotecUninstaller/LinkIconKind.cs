@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace DorvotecUninstaller {
+    /// <summary>
+    /// Selects which icon is drawn beside a link in the dialog.
+    /// </summary>
+    internal enum LinkIconKind { Globe, GitHub }
+}
