@@ -1,0 +1,118 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+
+namespace DorvotecUninstaller
+{
+    /// <summary>
+    /// Minimize or close button of the borderless title bar. The glyph is drawn by hand; close
+    /// turns red on hover, and a disabled button dims its glyph.
+    /// </summary>
+    internal sealed class WindowCaptionButton : Control
+    {
+        private readonly bool _isClose;
+        private bool _hover;
+        private bool _pressed;
+
+        public WindowCaptionButton(bool isClose)
+        {
+            _isClose = isClose;
+            SetStyle(
+                ControlStyles.UserPaint |
+                ControlStyles.ResizeRedraw |
+                ControlStyles.AllPaintingInWmPaint |
+                ControlStyles.OptimizedDoubleBuffer,
+                true);
+            SetStyle(ControlStyles.Selectable, false);
+            Size = new Size(42, 30);
+        }
+
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            _hover = true;
+            Invalidate();
+            base.OnMouseEnter(e);
+        }
+
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            _hover = false;
+            _pressed = false;
+            Invalidate();
+            base.OnMouseLeave(e);
+        }
+
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left)
+            {
+                _pressed = true;
+                Invalidate();
+            }
+            base.OnMouseDown(e);
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            _pressed = false;
+            Invalidate();
+            base.OnMouseUp(e);
+        }
+
+        protected override void OnEnabledChanged(EventArgs e)
+        {
+            _hover = false;
+            _pressed = false;
+            Invalidate();
+            base.OnEnabledChanged(e);
+        }
+
+        protected override void OnPaintBackground(PaintEventArgs e)
+        {
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            UninstallForm.PaintParentSurface(this, g);
+
+            Color glyph = PaperPalette.TextMain;
+            if (!Enabled)
+            {
+                glyph = Color.FromArgb(110, PaperPalette.TextDim);
+            }
+            else if (_hover || _pressed)
+            {
+                Color fill;
+                if (_isClose)
+                {
+                    fill = _pressed ? PaperPalette.DangerRedDown : PaperPalette.DangerRed;
+                    glyph = Color.White;
+                }
+                else
+                {
+                    Color border;
+                    PaperPalette.ResolveSecondaryControlColors(true, _hover, _pressed, out fill, out border, out glyph);
+                }
+                using (var b = new SolidBrush(fill)) g.FillRectangle(b, ClientRectangle);
+            }
+
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            float cx = Width / 2f;
+            float cy = Height / 2f;
+            using (var pen = new Pen(glyph, 1.2f))
+            {
+                if (_isClose)
+                {
+                    g.DrawLine(pen, cx - 5f, cy - 5f, cx + 5f, cy + 5f);
+                    g.DrawLine(pen, cx - 5f, cy + 5f, cx + 5f, cy - 5f);
+                }
+                else
+                {
+                    g.DrawLine(pen, cx - 5f, cy, cx + 5f, cy);
+                }
+            }
+        }
+    }
+}
