@@ -15,12 +15,21 @@ root="$XDG_DATA_HOME/Dorvotec"
 export DORVOTEC_HOST_CONFIG_DIR="$root/host_config"
 
 uninstaller="$repo/001_DorvotecUninstaller/src/bin/Debug/net48/DorvotecUninstaller.exe"
-[ -f "$uninstaller" ] || dotnet build "$repo/Dorvotec.slnx" -v q -nologo >&2
+launcher_dir="$repo/002_DraleDex/src/bin/Debug/net48"
+[ -f "$uninstaller" ] && [ -f "$launcher_dir/Dorvotec.exe" ] || dotnet build "$repo/Dorvotec.slnx" -v q -nologo >&2
 
 mkdir -p "$HOME/Desktop" "$root/app/backend" "$root/runtime" "$root/pre_update_backups" \
   "$root/host_config" "$root/webview2_profile"
 [ -f "$root/app/backend/version.py" ] || echo '__version__ = "0.12.3"' > "$root/app/backend/version.py"
 [ -f "$HOME/Desktop/Dorvotec.lnk" ] || echo 'shortcut' > "$HOME/Desktop/Dorvotec.lnk"
+# The backend and its venv are laid out once, so that a removed venv (first run) stays removed.
+if [ ! -f "$root/app/backend/tray_app.py" ]; then
+  cp "$repo/stubs/tray_app.py" "$root/app/backend/tray_app.py"
+  mkdir -p "$root/app/.venv/Scripts"
+  ln -sf "$(python3 -c 'import sys; print(sys.executable)')" "$root/app/.venv/Scripts/python.exe"
+fi
+mkdir -p "$XDG_DATA_HOME/Google/Chrome/Application"
+cp "$repo/stubs/chrome.exe" "$XDG_DATA_HOME/Google/Chrome/Application/chrome.exe"
 
 run() {
   if [ -n "${DISPLAY:-}" ]; then mono "$@"; else xvfb-run -a mono "$@"; fi
@@ -30,6 +39,10 @@ case "$program" in
   uninstaller)
     cp "$uninstaller" "$root/DorvotecUninstaller.exe"
     run "$root/DorvotecUninstaller.exe" "$@"
+    ;;
+  launcher)
+    cp -r "$launcher_dir/." "$root/app/"
+    run "$root/app/Dorvotec.exe" "$@"
     ;;
   *)
     echo "unknown program: $program" >&2
