@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
 # Lays out an example per-user install in a scratch folder and starts one of the programs on it,
 # as a user on Windows would: bash stubs/start.sh uninstaller|launcher [program arguments]
+# ("layout" only lays out the install, to change it before a start.)
 # Scratch folder: $DORVOTEC_DEMO_DIR (default /tmp/dorvotec-demo); install root
 # $XDG_DATA_HOME/Dorvotec, which Mono reports as LocalApplicationData\Dorvotec.
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
-program=${1:?usage: stubs/start.sh uninstaller|launcher [arguments]}
+program=${1:?usage: stubs/start.sh uninstaller|launcher|layout [arguments]}
 shift
 
 demo=${DORVOTEC_DEMO_DIR:-/tmp/dorvotec-demo}
@@ -43,6 +44,10 @@ case "$program" in
   launcher)
     cp -r "$launcher_dir/." "$root/app/"
     run "$root/app/Dorvotec.exe" "$@"
+    ;;
+  layout)
+    cp -r "$launcher_dir/." "$root/app/"
+    cp "$uninstaller" "$root/DorvotecUninstaller.exe"
     ;;
   *)
     echo "unknown program: $program" >&2
