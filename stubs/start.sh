@@ -23,6 +23,9 @@ mkdir -p "$HOME/Desktop" "$root/app/backend" "$root/runtime" "$root/pre_update_b
   "$root/host_config" "$root/webview2_profile"
 [ -f "$root/app/backend/version.py" ] || echo '__version__ = "0.12.3"' > "$root/app/backend/version.py"
 [ -f "$HOME/Desktop/Dorvotec.lnk" ] || echo 'shortcut' > "$HOME/Desktop/Dorvotec.lnk"
+# The uninstall registration, as Mono stores HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\Dorvotec.
+reg="$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/dorvotec"
+[ -f "$reg/values.xml" ] || { mkdir -p "$reg"; printf '<values>\n<value name="DisplayVersion"\ntype="string">0.12.3</value>\n</values>\n' > "$reg/values.xml"; }
 # The backend and its venv are laid out once, so that a removed venv (first run) stays removed.
 if [ ! -f "$root/app/backend/tray_app.py" ]; then
   cp "$repo/stubs/tray_app.py" "$root/app/backend/tray_app.py"

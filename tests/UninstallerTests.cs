@@ -20,6 +20,8 @@ namespace Tests
                 foreach (string gone in new[] { "app", "runtime", "pre_update_backups", "webview2_profile" })
                     Assert.False(Directory.Exists(Path.Combine(demo.Root, gone)), gone);
                 Assert.False(File.Exists(Path.Combine(demo.Home, "Desktop", "Dorvotec.lnk")));
+                Assert.False(Directory.Exists(Path.Combine(demo.Home, ".mono", "registry", "CurrentUser", "software",
+                    "microsoft", "windows", "currentversion", "uninstall", "dorvotec")));
                 Assert.True(Directory.Exists(demo.HostConfig));
                 string exe = Path.Combine(demo.Root, "DorvotecUninstaller.exe");
                 for (int i = 0; i < 80 && File.Exists(exe); i++) Thread.Sleep(100);
@@ -125,15 +127,26 @@ namespace Tests
         }
 
         [Fact]
-        public void VersionComesFromVersionPyThenTheExecutable()
+        public void VersionComesFromVersionPyThenTheRegistryThenTheExecutable()
         {
             string root = Path.Combine(Path.GetTempPath(), "dorvotec-ver-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "app", "backend"));
             File.WriteAllText(Path.Combine(root, "app", "backend", "version.py"), "__version__ = '1.4.2'\n");
-            Assert.Equal("1.4.2", UninstallEngine.ReadAppVersion(root, false));
-            File.WriteAllText(Path.Combine(root, "app", "backend", "version.py"), "__version__ = ''\n");
-            Assert.NotEqual("", UninstallEngine.ReadAppVersion(root, false));
-            Directory.Delete(root, true);
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UninstallEngine.UninstallRegKey))
+                key.SetValue("DisplayVersion", " 2.0.1 ");
+            try
+            {
+                Assert.Equal("1.4.2", UninstallEngine.ReadAppVersion(root, true));
+                File.WriteAllText(Path.Combine(root, "app", "backend", "version.py"), "__version__ = ''\n");
+                Assert.Equal("2.0.1", UninstallEngine.ReadAppVersion(root, true));
+                // The registry belongs to the default install only.
+                Assert.NotEqual("2.0.1", UninstallEngine.ReadAppVersion(root, false));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(UninstallEngine.UninstallRegKey, false);
+                Directory.Delete(root, true);
+            }
             // The build stamps the version the dialog shows last, without a source revision.
             Assert.Equal("0.12.0", FileVersionInfo.GetVersionInfo(typeof(UninstallEngine).Assembly.Location).ProductVersion);
         }
