@@ -12,8 +12,7 @@ namespace DorvotecUninstaller
     internal sealed class WindowCaptionButton : Control
     {
         private readonly bool _isClose;
-        private bool _hover;
-        private bool _pressed;
+        private readonly PaperPointerState _pointer;
 
         public WindowCaptionButton(bool isClose)
         {
@@ -25,47 +24,8 @@ namespace DorvotecUninstaller
                 ControlStyles.OptimizedDoubleBuffer,
                 true);
             SetStyle(ControlStyles.Selectable, false);
+            _pointer = new PaperPointerState(this);
             Size = new Size(42, 30);
-        }
-
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            _hover = true;
-            Invalidate();
-            base.OnMouseEnter(e);
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-            base.OnMouseLeave(e);
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            if (e.Button == MouseButtons.Left)
-            {
-                _pressed = true;
-                Invalidate();
-            }
-            base.OnMouseDown(e);
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            _pressed = false;
-            Invalidate();
-            base.OnMouseUp(e);
-        }
-
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-            base.OnEnabledChanged(e);
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)
@@ -82,18 +42,18 @@ namespace DorvotecUninstaller
             {
                 glyph = Color.FromArgb(110, PaperPalette.TextDim);
             }
-            else if (_hover || _pressed)
+            else if (_pointer.Hover || _pointer.Pressed)
             {
                 Color fill;
                 if (_isClose)
                 {
-                    fill = _pressed ? PaperPalette.DangerRedDown : PaperPalette.DangerRed;
+                    fill = _pointer.Pressed ? PaperPalette.DangerRedDown : PaperPalette.DangerRed;
                     glyph = Color.White;
                 }
                 else
                 {
                     Color border;
-                    PaperPalette.ResolveSecondaryControlColors(true, _hover, _pressed, out fill, out border, out glyph);
+                    PaperPalette.ResolveSecondaryControlColors(true, _pointer.Hover, _pointer.Pressed, out fill, out border, out glyph);
                 }
                 using (var b = new SolidBrush(fill)) g.FillRectangle(b, ClientRectangle);
             }
