@@ -9,15 +9,15 @@ repo=$(cd "$(dirname "$0")/.." && pwd)
 program=${1:?usage: stubs/start.sh uninstaller|launcher|layout [arguments]}
 shift
 
+uninstaller="$repo/001_DorvotecUninstaller/src/bin/Debug/net48/DorvotecUninstaller.exe"
+launcher_dir="$repo/002_DraleDex/src/bin/Debug/net48"
+[ -f "$uninstaller" ] && [ -f "$launcher_dir/Dorvotec.exe" ] || dotnet build "$repo/Dorvotec.slnx" -v q -nologo >&2
+
 demo=${DORVOTEC_DEMO_DIR:-/tmp/dorvotec-demo}
 export HOME="$demo/home" XDG_DATA_HOME="$demo/data" MONO_IOMAP=all
 export PATH="$repo/stubs:$PATH"
 root="$XDG_DATA_HOME/Dorvotec"
 export DORVOTEC_HOST_CONFIG_DIR="$root/host_config"
-
-uninstaller="$repo/001_DorvotecUninstaller/src/bin/Debug/net48/DorvotecUninstaller.exe"
-launcher_dir="$repo/002_DraleDex/src/bin/Debug/net48"
-[ -f "$uninstaller" ] && [ -f "$launcher_dir/Dorvotec.exe" ] || dotnet build "$repo/Dorvotec.slnx" -v q -nologo >&2
 
 mkdir -p "$HOME/Desktop" "$root/app/backend" "$root/runtime" "$root/pre_update_backups" \
   "$root/host_config" "$root/webview2_profile"
