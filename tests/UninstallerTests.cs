@@ -60,6 +60,21 @@ namespace Tests
             }
         }
 
+        // U1: a stale pid file whose number now belongs to another program leaves that program running.
+        [Fact]
+        public void SilentUninstallLeavesAnotherProgramNamedByAStalePidFileRunning()
+        {
+            using (var demo = new Demo())
+            using (Process other = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+            {
+                demo.Write(Path.Combine("host_config", "dorvotec.pid"), other.Id.ToString());
+                Assert.Equal(0, demo.Start("uninstaller", "/S").Wait());
+                Assert.False(other.HasExited, "another program was killed");
+                Assert.False(File.Exists(Path.Combine(demo.HostConfig, "dorvotec.pid")));
+                other.Kill();
+            }
+        }
+
         // U3 and U6: preview wins over /S, shows the dialog and deletes nothing; Escape closes it.
         [Fact]
         public void PreviewShowsTheDialogEvenWhenSilentAndDeletesNothing()

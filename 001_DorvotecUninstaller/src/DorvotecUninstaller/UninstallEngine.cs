@@ -108,10 +108,19 @@ namespace DorvotecUninstaller
                         string raw = File.ReadAllText(pidPath, Encoding.UTF8).Trim();
                         int pid;
                         // The pid file may hold "pid:suffix"; only the part before the first colon
-                        // is parsed, and zero or negative values are ignored.
+                        // is parsed, and zero or negative values are ignored. A stale file's number
+                        // may belong to another program by now, so only a process with one of the
+                        // app's names (as in the search below) is killed.
                         if (int.TryParse(raw.Split(':')[0], out pid) && pid > 0)
                         {
-                            try { Process.GetProcessById(pid).Kill(); } catch { }
+                            try
+                            {
+                                Process p = Process.GetProcessById(pid);
+                                if (p.ProcessName.StartsWith("python", StringComparison.OrdinalIgnoreCase)
+                                    || p.ProcessName.Equals("Dorvotec", StringComparison.OrdinalIgnoreCase))
+                                    p.Kill();
+                            }
+                            catch { }
                         }
                     }
                 }
@@ -120,9 +129,9 @@ namespace DorvotecUninstaller
 
             try
             {
-                // Matching is case-insensitive by lowering both sides; the trailing separator is
-                // trimmed so an exe path with or without it still matches by prefix.
-                string root = installRoot.TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant();
+                // Matching is case-insensitive by lowering both sides; the root always ends in one
+                // separator, so a sibling folder whose name merely begins with it does not match.
+                string root = installRoot.TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant() + Path.DirectorySeparatorChar;
                 using (var searcher = new ManagementObjectSearcher(
                     "SELECT ProcessId, ExecutablePath, CommandLine FROM Win32_Process WHERE Name='python.exe' OR Name='pythonw.exe' OR Name='Dorvotec.exe'"))
                 {
