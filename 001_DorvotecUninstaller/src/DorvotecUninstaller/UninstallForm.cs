@@ -139,8 +139,8 @@ namespace DorvotecUninstaller
 
         /// <summary>
         /// Returns null on a missing resource or a decode failure, so callers must handle null.
-        /// Image.FromStream is documented to need its stream kept open for the image's lifetime,
-        /// yet this stream is disposed right away.
+        /// Image.FromStream needs its stream kept open for the image's lifetime, so the decoded
+        /// image is copied into a bitmap of its own before the stream is disposed.
         /// </summary>
         static Image LoadEmbeddedImage(string resourceName)
         {
@@ -149,7 +149,8 @@ namespace DorvotecUninstaller
                 Assembly asm = Assembly.GetExecutingAssembly();
                 using (Stream s = asm.GetManifestResourceStream(resourceName))
                 {
-                    if (s != null) return Image.FromStream(s);
+                    if (s != null)
+                        using (Image decoded = Image.FromStream(s)) return new Bitmap(decoded);
                 }
             }
             catch { }
