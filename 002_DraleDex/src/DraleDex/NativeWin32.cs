@@ -540,9 +540,9 @@ namespace DraleDex
         private static bool IsLocalOrPrivateNetworkHost(string host)
         {
             string h = (host ?? "").Trim().Trim('[', ']').ToLowerInvariant();
-            // Names without a dot, along with the .local and .lan suffixes, are treated as private
-            // without any DNS lookup.
-            if (h == "localhost" || h == "::1" || h.EndsWith(".local") || h.EndsWith(".lan") || h.IndexOf('.') < 0)
+            // Names without a dot (IPv6 literals aside), along with the .local and .lan suffixes,
+            // are treated as private without any DNS lookup.
+            if (h == "localhost" || h == "::1" || h.EndsWith(".local") || h.EndsWith(".lan") || (h.IndexOf('.') < 0 && h.IndexOf(':') < 0))
                 return true;
 
             IPAddress ip;
