@@ -9,8 +9,8 @@ repo=$(cd "$(dirname "$0")/.." && pwd)
 program=${1:?usage: stubs/start.sh uninstaller|launcher|layout [arguments]}
 shift
 
-uninstaller="$repo/001_DorvotecUninstaller/src/bin/Debug/net48/DorvotecUninstaller.exe"
-launcher_dir="$repo/002_DraleDex/src/bin/Debug/net48"
+uninstaller="$repo/DorvotecUninstaller/src/bin/Debug/net48/DorvotecUninstaller.exe"
+launcher_dir="$repo/DraleDex/src/bin/Debug/net48"
 [ -f "$uninstaller" ] && [ -f "$launcher_dir/Dorvotec.exe" ] || dotnet build "$repo/Dorvotec.slnx" -v q -nologo >&2
 
 demo=${DORVOTEC_DEMO_DIR:-/tmp/dorvotec-demo}
