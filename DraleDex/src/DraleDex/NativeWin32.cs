@@ -22,7 +22,7 @@ namespace DraleDex
 
         public const uint EM_SETCUEBANNER = 0x1501u;
 
-        public const uint WM_CLOSE = 0x0010u;
+        public const uint LR_LOADFROMFILE = 0x0010u;
 
         [DllImport("user32.dll")]
         public static extern bool SetProcessDpiAwarenessContext(IntPtr dpiContext);
@@ -327,8 +327,8 @@ namespace DraleDex
                 {
                     // An icon from the static folder takes priority. Each handle slot is filled
                     // from the executable's module resource only if it is still zero.
-                    bigHandle = LoadImageFromFileW(IntPtr.Zero, favPath, 1u, 64, 64, WM_CLOSE);
-                    smallHandle = LoadImageFromFileW(IntPtr.Zero, favPath, 1u, cyx, cyx, WM_CLOSE);
+                    bigHandle = LoadImageFromFileW(IntPtr.Zero, favPath, 1u, 64, 64, LR_LOADFROMFILE);
+                    smallHandle = LoadImageFromFileW(IntPtr.Zero, favPath, 1u, cyx, cyx, LR_LOADFROMFILE);
                 }
 
                 if (bigHandle == IntPtr.Zero && hMod != IntPtr.Zero)
