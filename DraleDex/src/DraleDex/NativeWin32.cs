@@ -76,7 +76,7 @@ namespace DraleDex
         [DllImport("dwmapi.dll")]
         public static extern int DwmSetWindowAttribute(IntPtr hwnd, int dwAttribute, ref int pvAttribute, int cbAttribute);
 
-        public static void ApplyTitleBarTheme(IntPtr hwnd, Boolean isDark, Color captionColor, Color textColor)
+        public static void ApplyTitleBarTheme(IntPtr hwnd, bool isDark, Color captionColor, Color textColor)
         {
             if (hwnd == IntPtr.Zero) return;
             try
@@ -266,24 +266,24 @@ namespace DraleDex
                 string exeDir = Path.GetDirectoryName(Application.ExecutablePath) ?? "";
                 if (string.IsNullOrEmpty(exeDir)) return null;
                 // 레거시: bin과 같은 폴더에 static/ 이 둔 배포
-                string sy = Path.Combine(exeDir, "static", fileName);
-                if (File.Exists(sy)) return sy;
+                string besideExe = Path.Combine(exeDir, "static", fileName);
+                if (File.Exists(besideExe)) return besideExe;
                 // dual-layer: .../runtime/bin → 두 단계 위의 app/static
-                string rel = exeDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                string nm = Path.GetDirectoryName(rel);
+                string trimmed = exeDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string runtimeDir = Path.GetDirectoryName(trimmed);
                 // The second layout applies only when the executable sits in a folder named bin
                 // whose parent is runtime, compared case-insensitively. The path then climbs two
                 // levels above runtime before appending app/static.
-                if (!string.IsNullOrEmpty(nm) &&
-                    string.Equals(Path.GetFileName(rel), "bin", StringComparison.OrdinalIgnoreCase) &&
-                    string.Equals(Path.GetFileName(nm), "runtime", StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(runtimeDir) &&
+                    string.Equals(Path.GetFileName(trimmed), "bin", StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(Path.GetFileName(runtimeDir), "runtime", StringComparison.OrdinalIgnoreCase))
                 {
-                    string onZogi = Path.GetDirectoryName(nm);
-                    string plat = !string.IsNullOrEmpty(onZogi) ? Path.GetDirectoryName(onZogi) : null;
-                    if (!string.IsNullOrEmpty(plat))
+                    string runtimeParent = Path.GetDirectoryName(runtimeDir);
+                    string wsRoot = !string.IsNullOrEmpty(runtimeParent) ? Path.GetDirectoryName(runtimeParent) : null;
+                    if (!string.IsNullOrEmpty(wsRoot))
                     {
-                        string o = Path.Combine(plat, "app", "static", fileName);
-                        if (File.Exists(o)) return o;
+                        string appStatic = Path.Combine(wsRoot, "app", "static", fileName);
+                        if (File.Exists(appStatic)) return appStatic;
                     }
                 }
             }
@@ -318,7 +318,7 @@ namespace DraleDex
             {
                 // The small icon is at least 24 pixels even when the metric reports less. The big
                 // icon is always requested at 64 pixels.
-                int cyx = Math.Max(24, GetSystemMetrics(49));
+                int smallIconSize = Math.Max(24, GetSystemMetrics(49));
 
                 string favPath = ResolveStaticIconPath("favicon.ico");
                 IntPtr hMod = GetModuleHandleW(null);
@@ -328,13 +328,13 @@ namespace DraleDex
                     // An icon from the static folder takes priority. Each handle slot is filled
                     // from the executable's module resource only if it is still zero.
                     bigHandle = LoadImageFromFileW(IntPtr.Zero, favPath, 1u, 64, 64, LR_LOADFROMFILE);
-                    smallHandle = LoadImageFromFileW(IntPtr.Zero, favPath, 1u, cyx, cyx, LR_LOADFROMFILE);
+                    smallHandle = LoadImageFromFileW(IntPtr.Zero, favPath, 1u, smallIconSize, smallIconSize, LR_LOADFROMFILE);
                 }
 
                 if (bigHandle == IntPtr.Zero && hMod != IntPtr.Zero)
                     bigHandle = LoadImageW(hMod, (IntPtr)32512, 1u, 64, 64, 0u);
                 if (smallHandle == IntPtr.Zero && hMod != IntPtr.Zero)
-                    smallHandle = LoadImageW(hMod, (IntPtr)32512, 1u, cyx, cyx, 0u);
+                    smallHandle = LoadImageW(hMod, (IntPtr)32512, 1u, smallIconSize, smallIconSize, 0u);
 
                 // Message 0x0080 is sent with wParam 1 for the big icon and 0 for the small one.
                 // The handles are returned through ref so the caller owns them and can release
@@ -446,12 +446,12 @@ namespace DraleDex
                 row["label"] = r.Label ?? "";
                 recs.Add(row);
             }
-            var root2 = new Dictionary<string, object>();
-            root2["mode"] = (cfg.Mode == "remote") ? "remote" : "local";
-            root2["remote_url"] = (cfg.RemoteUrl ?? "").Trim();
-            root2["remote_label"] = (cfg.RemoteLabel ?? "").Trim();
-            root2["recent_remotes"] = recs;
-            string json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(root2);
+            var root = new Dictionary<string, object>();
+            root["mode"] = (cfg.Mode == "remote") ? "remote" : "local";
+            root["remote_url"] = (cfg.RemoteUrl ?? "").Trim();
+            root["remote_label"] = (cfg.RemoteLabel ?? "").Trim();
+            root["recent_remotes"] = recs;
+            string json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(root);
             // The JSON is written to a .tmp file first and then moved into place, so an
             // interrupted write leaves the previous file intact rather than a truncated one.
             // Unlike Load, IO errors here propagate to the caller.
@@ -512,11 +512,9 @@ namespace DraleDex
             if (string.Equals(u.Scheme, "http", StringComparison.OrdinalIgnoreCase) && !IsLocalOrPrivateNetworkHost(host))
                 needsPlainHttpConfirm = true;
 
-            string s = u.AbsoluteUri;
             // The trailing slash is removed so the same server stored twice compares equal in the
             // recent list.
-            s = s.TrimEnd('/');
-            normalized = s;
+            normalized = u.AbsoluteUri.TrimEnd('/');
             return true;
         }
 
@@ -529,8 +527,7 @@ namespace DraleDex
                 || first.StartsWith("[", StringComparison.Ordinal))
                 return true;
             string h = first.Split(':')[0];
-            IPAddress _uip;
-            if (IPAddress.TryParse(h, out _uip)) return true;
+            if (IPAddress.TryParse(h, out _)) return true;
             if (h.IndexOf('.') < 0) return true;
             if (h.EndsWith(".local", StringComparison.OrdinalIgnoreCase)) return true;
             if (h.EndsWith(".lan", StringComparison.OrdinalIgnoreCase)) return true;
