@@ -232,29 +232,25 @@ namespace DraleDex
 
         private static System.Collections.Generic.List<IntPtr> FindExistingAppWindows()
         {
-            NativeWin32.EnumWindowsProc cb = null;
             System.Collections.Generic.List<IntPtr> found = new System.Collections.Generic.List<IntPtr>();
             try
             {
-                if (cb == null)
+                NativeWin32.EnumWindowsProc cb = delegate (IntPtr hWnd, IntPtr lParam)
                 {
-                    cb = delegate (IntPtr hWnd, IntPtr lParam)
-                    {
-                        if (!NativeWin32.IsWindowVisible(hWnd)) return true;
-                        int len = NativeWin32.GetWindowTextLengthW(hWnd);
-                        // Titles longer than 128 characters cannot match, so they are skipped
-                        // without being read.
-                        if (len <= 0 || len > 128) return true;
-                        StringBuilder sb = new StringBuilder(len + 1);
-                        NativeWin32.GetWindowTextW(hWnd, sb, sb.Capacity);
-                        string title = sb.ToString().Trim();
-                        StringBuilder clsBuf = new StringBuilder(128);
-                        NativeWin32.GetClassNameW(hWnd, clsBuf, clsBuf.Capacity);
-                        string cls = clsBuf.ToString();
-                        if (IsMatchingDorvotecTitle(title, cls)) found.Add(hWnd);
-                        return true;
-                    };
-                }
+                    if (!NativeWin32.IsWindowVisible(hWnd)) return true;
+                    int len = NativeWin32.GetWindowTextLengthW(hWnd);
+                    // Titles longer than 128 characters cannot match, so they are skipped
+                    // without being read.
+                    if (len <= 0 || len > 128) return true;
+                    StringBuilder sb = new StringBuilder(len + 1);
+                    NativeWin32.GetWindowTextW(hWnd, sb, sb.Capacity);
+                    string title = sb.ToString().Trim();
+                    StringBuilder clsBuf = new StringBuilder(128);
+                    NativeWin32.GetClassNameW(hWnd, clsBuf, clsBuf.Capacity);
+                    string cls = clsBuf.ToString();
+                    if (IsMatchingDorvotecTitle(title, cls)) found.Add(hWnd);
+                    return true;
+                };
                 NativeWin32.EnumWindows(cb, IntPtr.Zero);
             }
             catch { }
@@ -739,15 +735,13 @@ namespace DraleDex
                 {
                     remoteMode = !parsedRemoteUri.IsLoopback;
                 }
-                // A URL with '#' targets a specific view, so the focus check stays on and an
-                // existing main window takes precedence. With no URL, or a URL without '#', the
-                // window is treated as a main window and takes the mutex.
-                bool bypassFocus = string.IsNullOrWhiteSpace(windowUrl) || !windowUrl.Contains("#");
+                // A URL with '#' targets a specific view and opens as a secondary window beside
+                // any main window. With no URL, or a URL without '#', the window is treated as a
+                // main window and takes the mutex.
+                bool isMainWindow = string.IsNullOrWhiteSpace(windowUrl) || !windowUrl.Contains("#");
                 if (IsWebView2Available(appDir))
                 {
-                    // The bypassFocus flag is passed as isMainWindow. The focus-bypass slot
-                    // receives isRelaunchMode.
-                    RunWebViewWindow(url, appDir, hostCfgDir, bypassFocus, remoteMode, "", isRelaunchMode);
+                    RunWebViewWindow(url, appDir, hostCfgDir, isMainWindow, remoteMode, "", isRelaunchMode);
                 }
                 else
                 {
