@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace DorvotecUninstaller {
     /// <summary>
     /// Selects which icon is drawn beside a link in the dialog.

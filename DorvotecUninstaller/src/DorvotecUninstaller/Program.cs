@@ -81,11 +81,11 @@ namespace DorvotecUninstaller {
                 localAppData.TrimEnd(Path.DirectorySeparatorChar),
                 StringComparison.OrdinalIgnoreCase);
 
-            string hostConfigDirResolved = UninstallEngine.ResolveHostConfigDir(baseDir, isPerUserInstall);
+            string hostConfigDir = UninstallEngine.ResolveHostConfigDir(baseDir, isPerUserInstall);
 
             // Preview always shows the dialog, even with /silent, so nothing is removed without
             // being seen.
-            if ((silent) && !preview) {
+            if (silent && !preview) {
                 bool ok = UninstallEngine.PerformUninstall(
                     baseDir, isPerUserInstall, purgeConfig,
                     (pct, msg) => { /* silent: no progress dialog */ });
@@ -104,11 +104,11 @@ namespace DorvotecUninstaller {
 
             string appVersion = UninstallEngine.ReadAppVersion(baseDir, isPerUserInstall);
 
-            bool hasDorvotecDataForPreview = preview
-                || Directory.Exists(hostConfigDirResolved);
+            bool hasHostConfig = preview
+                || Directory.Exists(hostConfigDir);
 
             using (var dlg = new UninstallForm(
-                baseDir, isPerUserInstall, selfExe, hasDorvotecDataForPreview, appVersion, preview)) {
+                baseDir, isPerUserInstall, selfExe, hasHostConfig, appVersion, preview)) {
                 Application.Run(dlg);
                 // Self-deletion is scheduled only after a successful non-preview run; cancelling
                 // or failing still exits with 0.

@@ -45,7 +45,7 @@ namespace DorvotecUninstaller
         [DllImport("user32.dll")]
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
-        public bool CompletedSuccessfully { get; private set; } = false;
+        public bool CompletedSuccessfully { get; private set; }
 
         internal bool PaintSurfaceBackground(Graphics g, Control target)
         {
@@ -105,8 +105,8 @@ namespace DorvotecUninstaller
             get
             {
                 var p = base.CreateParams;
-                // Sets 0x00020000 on both the window style and the class style, for this
-                // borderless window.
+                // 0x00020000 is WS_MINIMIZEBOX in the window style, so the taskbar can minimize
+                // this borderless window, and CS_DROPSHADOW in the class style.
                 p.Style |= 0x00020000;
                 p.ClassStyle |= 0x00020000;
                 return p;
@@ -295,17 +295,17 @@ namespace DorvotecUninstaller
             };
 
             WordmarkBox wmBox = null;
-            int minD = 42;
+            int wmH = 42;
             int wmW = 226;
             if (_wordmarkImage != null)
             {
                 // The wordmark width follows the image's aspect ratio at a 42 px height, and is
                 // never less than 140. For a 1000x200 image, 42*5 = 210.
-                wmW = Math.Max(140, (int)Math.Ceiling((double)minD * _wordmarkImage.Width / (double)_wordmarkImage.Height));
+                wmW = Math.Max(140, (int)Math.Ceiling((double)wmH * _wordmarkImage.Width / _wordmarkImage.Height));
                 wmBox = new WordmarkBox(_wordmarkImage)
                 {
                     Location = new Point((formW - wmW) / 2, 18),
-                    Size = new Size(wmW, minD)
+                    Size = new Size(wmW, wmH)
                 };
                 wmBox.MouseDown += BeginWindowDrag;
             }
