@@ -76,8 +76,8 @@ namespace DraleDex
                 string.Equals(Path.GetFileName(normalized), "bin", StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(Path.GetFileName(runtimeDir), "runtime", StringComparison.OrdinalIgnoreCase))
             {
-                string rt = Path.GetDirectoryName(runtimeDir);
-                string wsRoot = !string.IsNullOrEmpty(rt) ? Path.GetDirectoryName(rt) : null;
+                string runtimeParent = Path.GetDirectoryName(runtimeDir);
+                string wsRoot = !string.IsNullOrEmpty(runtimeParent) ? Path.GetDirectoryName(runtimeParent) : null;
                 if (!string.IsNullOrEmpty(wsRoot) && Directory.Exists(Path.Combine(wsRoot, ".git")))
                 {
                     return Path.Combine(runtimeDir, "host_config");
